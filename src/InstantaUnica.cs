@@ -50,10 +50,15 @@ namespace ComprimaPDF
             get
             {
                 string id = "necunoscut";
-                using (WindowsIdentity i = WindowsIdentity.GetCurrent())
+                // Sub Mono WindowsIdentity.User aruncă NotImplementedException: id-ul rămâne „necunoscut”.
+                try
                 {
-                    if (i.User != null) id = i.User.Value;
+                    using (WindowsIdentity i = WindowsIdentity.GetCurrent())
+                    {
+                        if (i.User != null) id = i.User.Value;
+                    }
                 }
+                catch (NotImplementedException) { }
                 return "ComprimaPDF-" + Process.GetCurrentProcess().SessionId + "-" + id;
             }
         }

@@ -70,7 +70,7 @@ namespace ComprimaPDF
         // Derivată din adresa semnalului: https://host/api/activare.php
         public static string Adresa()
         {
-            string baza = "https://pdf.server.example/api/semnal.php";
+            string baza = Semnal.Adresa();
             // A relative URI replaces the last path segment, so semnal.php becomes activare.php on
             // the same host and path.
             return new Uri(new Uri(baza), "activare.php").AbsoluteUri;
@@ -263,7 +263,7 @@ namespace ComprimaPDF
             // Pending is reported only when there is no usable local licence.
             if (starea == "in_asteptare") { r.Stare = StareLicenta.InAsteptare; return r; }
             // Nu s-a pornit nicio cerere: licența nu e activa și nu e in_asteptare.
-            r.Stare = temuta ?? StareLicenta.NeactivaHashNou;
+            r.Stare = temuta ?? StareLicenta.Lipsa;
             // Proba e doar pentru instalare clasică, nu pentru instalările portabile.
             if (r.Tip == "instalare" && !c.FaraProba)
             {

@@ -569,13 +569,13 @@ namespace ComprimaPDF
                     w.WriteLine("Atenție: " + l.Mesaj + ".");
 
                 SetariCompresie setari = new SetariCompresie();
-                setari.Calitate = opt.Puternic ? Calitate.Puternica : Calitate.Potrivita;
+                setari.Calitate = opt.Puternic ? Calitate.Puternica : Calitate.Normala;
                 setari.CaleGs = det.Ales.CaleExe;
                 setari.VersiuneGs = Ghostscript.Formateaza(det.Ales.Versiune);
 
                 List<FisierDeProcesat> lista = Compresor.Planifica(opt.Cai);
                 int total = 0;
-                foreach (FisierDeProcesat f in lista) if (f.Stare == StareFisier.DeProcesat) total++;
+                foreach (FisierDeProcesat f in lista) if (f.Stare == StareFisier.InAsteptare) total++;
                 int gata = 0;
                 w.WriteLine("Calitate: " + Compresor.DescriereCalitate(setari.Calitate) + "; de procesat: " +
                             Compresor.Plural(total, "fișier", "fișiere"));

@@ -14,6 +14,24 @@ using System.Web.Script.Serialization;
 
 namespace ComprimaPDF
 {
+    // Ultima versiune Ghostscript citită din API-ul GitHub: fișierul w64 ales
+    // și ce se verifică la el.
+    internal sealed class InfoVersiuneGs
+    {
+        public string Eticheta;
+        public Version Versiune;
+        public string NumeFisier;
+        public string Adresa;
+        public long Marime;
+        public string Sha256;
+    }
+
+    // Descărcarea sau verificarea nu a trecut; mesajul spune de ce.
+    internal sealed class ExceptieVerificare : Exception
+    {
+        public ExceptieVerificare(string mesaj) : base(mesaj) { }
+    }
+
     // Descărcarea oficială Ghostscript: se citește ultima versiune din
     // API-ul GitHub, se descarcă fișierul w64 și apoi se pot verifica
     // suma SHA-256 publicată și semnătura Authenticode, care trebuie să
