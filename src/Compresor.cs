@@ -231,7 +231,7 @@ namespace ComprimaPDF
             string profil = setari.Calitate == Calitate.Puternica ? "/screen" : "/ebook";
             ProcessStartInfo psi = new ProcessStartInfo(setari.CaleGs,
                 "-sDEVICE=pdfwrite -dCompatibilityLevel=1.5 -dPDFSETTINGS=" + profil +
-                " -dNOPAUSE -dBATCH -dQUIET -dSAFER \"-sOutputFile=" + iesire + "\" \"" + intrare + "\"");
+                " -dNOPAUSE -dBATCH -dQUIET -dSAFER -dPDFSTOPONERROR \"-sOutputFile=" + iesire + "\" \"" + intrare + "\"");
             psi.UseShellExecute = false;
             psi.CreateNoWindow = true;
             psi.RedirectStandardOutput = true;

@@ -107,7 +107,7 @@ namespace ComprimaPDF {
             panou.RowStyles.Add(new RowStyle(SizeType.AutoSize));
 
             var rndLicenta = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Fill, WrapContents = false, Margin = new Padding(0) };
-            lblLicenta = new Label { AutoSize = true, Text = "Licență: se verifică…", Margin = new Padding(0, 7, 8, 0) };
+            lblLicenta = new Label { AutoSize = true, Margin = new Padding(0, 7, 8, 0) };
             btnLicenta = new Button { AutoSize = true, Text = "Activează" };
             btnLicenta.Click += (s, e) => DeschideActivarea();
             rndLicenta.Controls.Add(lblLicenta);
@@ -286,6 +286,8 @@ namespace ComprimaPDF {
         }
 
         private async void VerificaLicentaLaPornire() {
+            // Starea locală se vede imediat, până răspunde verificarea de la pornire.
+            AfiseazaLicenta(Licenta.Verifica(ModVerificare.Locala, 0), ++nrCerut);
             int nr = ++nrCerut;
             verificareStartInCurs = true;
             RezultatLicenta r = await Task.Run(() => Licenta.Verifica(ModVerificare.Automat, Licenta.TermenCerereMs));
@@ -303,7 +305,7 @@ namespace ComprimaPDF {
         }
 
         private void DeschideActivarea() {
-            using (var d = new FereastraActivare(verificareStartInCurs ? null : licenta, verificareStartInCurs, async () => {
+            using (var d = new FereastraActivare(licenta, verificareStartInCurs, async () => {
                 int nr = ++nrCerut;
                 RezultatLicenta r = await Task.Run(() => Licenta.Verifica(ModVerificare.Fortata, Licenta.TermenActivareMs));
                 AfiseazaLicenta(r, nr);
