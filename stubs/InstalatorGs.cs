@@ -1,15 +1,12 @@
 // Stand-in pentru instalatorul Ghostscript pentru Windows (gs<cifre>w64.exe), care nu rulează sub
 // Mono pe Debian. Munca reală o face pachetul Debian „ghostscript”; acest program doar îl „instalează”
-// așa cum se înregistrează instalatorul adevărat (NSIS, psi/nsisinst.nsi din ghostpdl):
+// cu ce citește ComprimaPDF din registru:
 //   /S          instalare fără întrebări (singurul mod); versiunea = `gs --version` (ex. 10.00.0).
-//               Folderul <bază>/gs/gs<versiune> primește bin/gswin64c.exe (script: exec gs "$@"),
-//               bin/gsdll64.dll (legătură la libgs al Debianului, dacă există) și uninstgs.exe (copia
-//               acestui exe). În HKLM (registrul Mono, vezi MONO_REGISTRY_PATH):
+//               Folderul <bază>/gs/gs<versiune> primește bin/gswin64c.exe (script: exec gs "$@") și
+//               uninstgs.exe (copia acestui exe). În HKLM (registrul Mono, vezi MONO_REGISTRY_PATH):
 //                 SOFTWARE\GPL Ghostscript\<versiune>          GS_DLL = <folder>/bin/gsdll64.dll
-//                 SOFTWARE\Artifex\GPL Ghostscript\<versiune>  (implicită) = <folder>
 //                 SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\GPL Ghostscript <versiune>
-//                   DisplayName, DisplayVersion, Publisher, NoModify, NoRepair,
-//                   UninstallString = "<folder>/uninstgs.exe" /uninstall
+//                   DisplayName, DisplayVersion, UninstallString = "<folder>/uninstgs.exe" /uninstall
 //   /uninstall  (cu sau fără /S; rulat ca uninstgs.exe ajunge și /S) șterge cheile și fișierele.
 // <bază>: CPDF_GS_INSTALARE dacă e setată, altfel <MONO_REGISTRY_PATH>/ProgramFiles (lângă registrul
 // „mașinii”), altfel folderul temporar. Coduri de ieșire: 0 reușit, 1 argumente greșite,
@@ -22,7 +19,6 @@ using Microsoft.Win32;
 static class InstalatorGs
 {
     const string CheieGs = @"SOFTWARE\GPL Ghostscript\";
-    const string CheieArtifex = @"SOFTWARE\Artifex\GPL Ghostscript\";
     const string CheieDezinstalare = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\GPL Ghostscript ";
 
     static int Main(string[] args)
@@ -107,29 +103,17 @@ static class InstalatorGs
         Directory.CreateDirectory(bin);
         File.WriteAllText(gswin, "#!/bin/sh\nexec '" + gs.Replace("'", "'\\''") + "' \"$@\"\n");
         Ruleaza("chmod", "755 \"" + gswin + "\"");
-        if (!File.Exists(dll))
-            foreach (string d in Directory.GetDirectories("/usr/lib", "*-linux-*"))
-                if (File.Exists(Path.Combine(d, "libgs.so." + v.Major)))
-                {
-                    Ruleaza("ln", "-sf \"" + Path.Combine(d, "libgs.so." + v.Major) + "\" \"" + dll + "\"");
-                    break;
-                }
         if (!String.Equals(exe, dezinstalator)) File.Copy(exe, dezinstalator, true);
 
         using (RegistryKey hklm = Hklm())
         {
             using (RegistryKey k = hklm.CreateSubKey(CheieGs + versiune))
                 k.SetValue("GS_DLL", dll);
-            using (RegistryKey k = hklm.CreateSubKey(CheieArtifex + versiune))
-                k.SetValue("", folder);
             using (RegistryKey k = hklm.CreateSubKey(CheieDezinstalare + versiune))
             {
                 k.SetValue("DisplayName", "GPL Ghostscript " + versiune + " (64 bit)");
                 k.SetValue("DisplayVersion", versiune);
-                k.SetValue("Publisher", "Artifex Software Inc.");
                 k.SetValue("UninstallString", "\"" + dezinstalator + "\" /uninstall");
-                k.SetValue("NoModify", 1, RegistryValueKind.DWord);
-                k.SetValue("NoRepair", 1, RegistryValueKind.DWord);
             }
         }
         return 0;
@@ -150,14 +134,11 @@ static class InstalatorGs
         }
         using (RegistryKey hklm = Hklm())
         {
-            using (RegistryKey k = hklm.OpenSubKey(CheieArtifex + versiune))
-                if (k != null && k.GetValue("") is string) folder = (string)k.GetValue("");
             hklm.DeleteSubKeyTree(CheieGs + versiune, false);
-            hklm.DeleteSubKeyTree(CheieArtifex + versiune, false);
             hklm.DeleteSubKeyTree(CheieDezinstalare + versiune, false);
         }
-        // Ca NSIS: doar fișierele puse de instalare, apoi folderele rămase goale.
-        foreach (string f in new[] { "bin/gswin64c.exe", "bin/gsdll64.dll", "uninstgs.exe" })
+        // Doar fișierele puse de instalare, apoi folderele rămase goale.
+        foreach (string f in new[] { "bin/gswin64c.exe", "uninstgs.exe" })
         {
             string cale = Path.Combine(folder, f);
             if (Directory.Exists(Path.GetDirectoryName(cale))) File.Delete(cale);
