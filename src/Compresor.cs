@@ -226,12 +226,13 @@ namespace ComprimaPDF
         }
 
         // Ghostscript cu dispozitivul pdfwrite; întoarce codul de ieșire și primul rând de eroare.
+        // În -sOutputFile „%” e format de pagină pentru Ghostscript, deci se scrie „%%”.
         private static int RuleazaGs(SetariCompresie setari, string intrare, string iesire, out string mesaj)
         {
             string profil = setari.Calitate == Calitate.Puternica ? "/screen" : "/ebook";
             ProcessStartInfo psi = new ProcessStartInfo(setari.CaleGs,
                 "-sDEVICE=pdfwrite -dCompatibilityLevel=1.5 -dPDFSETTINGS=" + profil +
-                " -dNOPAUSE -dBATCH -dQUIET -dSAFER -dPDFSTOPONERROR \"-sOutputFile=" + iesire + "\" \"" + intrare + "\"");
+                " -dNOPAUSE -dBATCH -dQUIET -dSAFER -dPDFSTOPONERROR \"-sOutputFile=" + iesire.Replace("%", "%%") + "\" \"" + intrare + "\"");
             psi.UseShellExecute = false;
             psi.CreateNoWindow = true;
             psi.RedirectStandardOutput = true;

@@ -121,6 +121,7 @@ namespace ComprimaPDF {
                     if (shaAsteptat != null) Descarcare.VerificaSha256(calePentruVerificare, shaAsteptat);
                     Descarcare.VerificaSemnatura(calePentruVerificare);
                 });
+                if (anulat) throw new OperationCanceledException();
                 CaleInstalator = marturie;
                 Incheie(DialogResult.OK);
             }

@@ -606,7 +606,7 @@ namespace ComprimaPDF
                         // --help; a report failure gives code 3 even after a clean run.
                         Compresor.ScrieRaportNou(Path.GetFullPath(opt.Raport), rez.Text);
                     }
-                    catch (IOException e)
+                    catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
                     {
                         w.WriteLine("Raportul nu a putut fi scris (" + opt.Raport + "): " + e.Message);
                         return CodEroareFisiere;

@@ -186,7 +186,7 @@ namespace ComprimaPDF
             InfoVersiuneGs info = new InfoVersiuneGs();
             info.Eticheta = Text(d, "tag_name");
             // The version is taken first from the first a.b.c in "name", e.g. "9.56.1", and
-            // otherwise from a tag like "gs10051", read as 100, 5, 1 because the minor part is
+            // otherwise from a tag like "gs10051", read as 10, 5, 1 because the minor part is
             // always two digits and the patch one.
             Match m = ReVersiune.Match(Text(d, "name") ?? "");
             if (m.Success) {

@@ -31,6 +31,14 @@ namespace ComprimaPDF.Teste {
             Assert.Contains("Total: 2 comprimate, 1 neschimbate", File.ReadAllText(Path.Combine(Dosar, "r.txt")));
             // Un raport care există deja nu se suprascrie.
             Assert.Equal(Program.CodEroareFisiere, Main(out iesire, "--cli", "--raport", Path.Combine(Dosar, "r.txt"), treia));
+            // Nici un folder în locul raportului (acces refuzat) nu e o eroare neașteptată.
+            Assert.Equal(Program.CodEroareFisiere, Main(out iesire, "--cli", "--raport", Dosar, treia));
+            Assert.Contains("Raportul nu a putut fi scris", iesire);
+            // „%” din nume nu e format de pagină pentru Ghostscript.
+            string procent = Path.Combine(Fisiere, "reducere 50%.pdf");
+            File.Copy(treia, procent);
+            Assert.Equal(Program.CodOk, Main(out iesire, "--cli", procent));
+            Assert.True(File.Exists(Path.Combine(Fisiere, "reducere 50%-comprimat.pdf")), iesire);
         }
 
         [Fact]
